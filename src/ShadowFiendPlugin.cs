@@ -42,7 +42,7 @@ namespace ShadowFiendMod
 
             if (_harmony != null)
             {
-                _harmony.UnpatchSelf();
+                _harmony.UnpatchAll(_harmony.Id);
                 _harmony = null;
             }
         }
