@@ -105,6 +105,12 @@ namespace ShadowFiend.Example
                     var pressed = new[] { skill.primary, skill.secondary, skill.utility, skill.special }[Array.IndexOf(SkillSlots, words[1])];
                     Console.WriteLine("Pressed " + words[1] + ": " + (pressed.ExecuteIfReady() ? "cast" : "not ready"));
                     break;
+                case "stun":
+                    Player.GetComponent<SetStateOnHurt>().SetStun(N(1));
+                    break;
+                case "hurt":
+                    Player.healthComponent.TakeDamage(new DamageInfo { damage = N(1), position = Player.corePosition });
+                    break;
                 case "wait":
                     for (var t = 0f; t < N(1) - 0.0001f; t += FrameTime)
                         Step();

@@ -834,9 +834,10 @@ namespace ShadowFiendMod
 
                 // Bones are looked up by name on the existing rig; the arcana shares its skeleton.
                 Transform[] bones = new Transform[arcana.Bones.Length];
+                Transform[] rigTransforms = rig.GetComponentsInChildren<Transform>(true);
                 for (int i = 0; i < arcana.Bones.Length; i++)
                 {
-                    Transform bone = rig.Find(arcana.Bones[i].Name);
+                    Transform bone = Array.Find(rigTransforms, t => t.name == arcana.Bones[i].Name);
                     if (!bone)
                     {
                         LastSkinSummary = "missing bone " + arcana.Bones[i].Name;
