@@ -354,6 +354,8 @@ namespace ShadowFiendMod
                 // more often than AuraRefreshDuration. It lapses that long after the body leaves
                 // the radius.
                 shredComponent.expireTime = Time.time + AuraRefreshDuration;
+                // The carrier's stats are rebuilt so the shred applies to its armour now.
+                health.body.RecalculateStats();
             }
         }
 
@@ -376,9 +378,10 @@ namespace ShadowFiendMod
                 {
                     continue;
                 }
-                // Destroy takes effect after the current frame, so the reduction is zeroed first.
-                // Anything reading it before then sees no shred.
+                // Destroy takes effect after the current frame, so the reduction is zeroed first
+                // and the carrier's stats, rebuilt here, already leave it out.
                 shred.armorReduction = 0f;
+                shred.GetComponent<RoR2.CharacterBody>().RecalculateStats();
                 UnityEngine.Object.Destroy(shred);
             }
         }

@@ -38,7 +38,7 @@ namespace RoR2
         public float baseArmor;
         public float baseMoveSpeed = 7f;
         public float baseAttackSpeed = 1f;
-        public float baseCrit = 1f;
+        public float baseCrit;
         public float level = 1f;
 
         private readonly List<TimedBuff> _timedBuffs = new List<TimedBuff>();
