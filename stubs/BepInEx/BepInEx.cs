@@ -117,12 +117,12 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
-            var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
+            var entry = new ConfigEntry<T>(section, key, defaultValue, configDescription);
             if (_saved.TryGetValue((section, key), out var text))
             {
                 try
                 {
-                    entry.SetSilently((T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture));
+                    entry.Assign((T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture));
                 }
                 catch (Exception e) when (e is FormatException || e is OverflowException)
                 {
@@ -168,40 +168,29 @@ namespace BepInEx.Configuration
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
-        private readonly ConfigFile _file;
-        private T _value;
-
-        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, ConfigDescription description)
+        internal ConfigEntry(string section, string key, T defaultValue, ConfigDescription description)
         {
-            _file = file;
             Section = section;
             Key = key;
             DefaultValue = defaultValue;
             Description = description;
-            SetSilently(defaultValue);
+            Assign(defaultValue);
         }
 
         public T DefaultValue { get; }
 
-        public T Value
-        {
-            get => _value;
-            set
-            {
-                SetSilently(value);
-                _file.Save();
-            }
-        }
+        public T Value { get; private set; }
 
-        internal void SetSilently(T value) =>
-            _value = Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
+        /// <summary>Values outside the entry's acceptable range are clamped to it.</summary>
+        internal void Assign(T value) =>
+            Value = Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
 
         internal override string Describe()
         {
             var text = "\n## " + Description.Description + "\n# Setting type: " + typeof(T).Name + "\n# Default value: " + Format(DefaultValue) + "\n";
             if (Description.AcceptableValues != null)
                 text += "# " + Description.AcceptableValues + "\n";
-            return text + Key + " = " + Format(_value) + "\n";
+            return text + Key + " = " + Format(Value) + "\n";
         }
     }
 

@@ -348,13 +348,13 @@ namespace RoR2
         internal static void ServerDamageDealt(DamageReport report) => onServerDamageDealt?.Invoke(report);
         internal static void ServerDeath(DamageReport report) => onDeathProcServer?.Invoke(report);
 
-        /// <summary>Counts hits for the example's report; the stand-in has no on-hit items to proc.</summary>
-        public void OnHitEnemy(DamageInfo damageInfo, GameObject victim) => enemyHits++;
+        /// <summary>On-hit item effects; the stand-in has no items, so there is nothing to proc.</summary>
+        public void OnHitEnemy(DamageInfo damageInfo, GameObject victim)
+        {
+        }
 
         public void OnHitAll(DamageInfo damageInfo, GameObject hitObject)
         {
         }
-
-        public int enemyHits { get; private set; }
     }
 }
