@@ -24,6 +24,7 @@ namespace ShadowFiend.Example
 
         public GameObject Plugin { get; private set; }
         private Camera _camera;
+        private SurvivorDef _survivor;
         private Vector3 _aim = Vector3.forward;
         private Vector3 _move;
 
@@ -42,9 +43,9 @@ namespace ShadowFiend.Example
             RoR2Application.Boot();
             GlobalEventManager.onServerDamageDealt += OnDamage;
             host._camera = new GameObject("Main Camera").AddComponent<Camera>();
-            var survivor = SurvivorCatalog.allSurvivorDefs.First(s => s.name == "ShadowFiend");
+            host._survivor = SurvivorCatalog.allSurvivorDefs.First(s => s.name == "ShadowFiend");
             host.Master = new GameObject("PlayerMaster").AddComponent<CharacterMaster>();
-            host.Master.bodyPrefab = survivor.bodyPrefab;
+            host.Master.bodyPrefab = host._survivor.bodyPrefab;
             return host;
         }
 
@@ -196,10 +197,9 @@ namespace ShadowFiend.Example
 
         private void PrintText(string language)
         {
-            var survivor = SurvivorCatalog.allSurvivorDefs.First(s => s.name == "ShadowFiend");
-            var body = survivor.bodyPrefab.GetComponent<CharacterBody>();
+            var body = _survivor.bodyPrefab.GetComponent<CharacterBody>();
             var passive = body.GetComponent<SkillLocator>().passiveSkill;
-            var tokens = new List<string> { body.baseNameToken, body.subtitleNameToken, survivor.descriptionToken, passive.skillNameToken, passive.skillDescriptionToken };
+            var tokens = new List<string> { body.baseNameToken, body.subtitleNameToken, _survivor.descriptionToken, passive.skillNameToken, passive.skillDescriptionToken };
             foreach (var slot in body.GetComponents<GenericSkill>())
                 tokens.AddRange(slot.skillFamily.variants.SelectMany(v => new[] { v.skillDef.skillNameToken, v.skillDef.skillDescriptionToken }));
             foreach (var token in tokens)
