@@ -56,8 +56,8 @@ namespace ShadowFiendMod
             _delay = delay;
             _velocity = velocity;
             // default(Quaternion) is all zeros and not a valid rotation, so it is replaced with
-            // identity.
-            _baseRotation = baseRotation == default ? Quaternion.identity : baseRotation;
+            // identity. Equals compares the components; == would call zero unequal to itself.
+            _baseRotation = baseRotation.Equals(default(Quaternion)) ? Quaternion.identity : baseRotation;
             // Zero scale keeps the mesh invisible through the delay until the first animated frame
             // sets it.
             transform.localScale = Vector3.zero;

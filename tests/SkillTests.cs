@@ -155,6 +155,12 @@ namespace ShadowFiend.Tests
             Assert.True(Effects() > 0);
             s.Run("wait 5");
             Assert.Equal(0, Effects());
+
+            // Configured without a base rotation, an effect turns to identity, not to all zeros.
+            var plain = new GameObject("Plain").AddComponent<ShadowFiendMeshVfx>();
+            plain.Configure(ShadowFiendMeshVfx.Shape.Ring, 1f, 1f, 1f, 1f, 0f, Vector3.up, Vector3.zero, 0f);
+            s.Run("wait 0.1");
+            Assert.Equal(Quaternion.identity, plain.transform.rotation);
         }
     }
 }

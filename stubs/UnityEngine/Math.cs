@@ -97,11 +97,14 @@ namespace UnityEngine
             return v + t * q.w + Vector3.Cross(u, t);
         }
 
+        // As in Unity, == compares two rotations by their dot product, so the all-zero
+        // quaternion equals nothing, itself included; Equals compares the components exactly.
         public static bool operator ==(Quaternion a, Quaternion b) =>
-            Math.Abs(a.x - b.x) < 1e-6f && Math.Abs(a.y - b.y) < 1e-6f && Math.Abs(a.z - b.z) < 1e-6f && Math.Abs(a.w - b.w) < 1e-6f;
+            a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w > 0.999999f;
 
         public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
-        public override bool Equals(object other) => other is Quaternion q && this == q;
+        public override bool Equals(object other) =>
+            other is Quaternion q && x.Equals(q.x) && y.Equals(q.y) && z.Equals(q.z) && w.Equals(q.w);
         public override int GetHashCode() => HashCode.Combine(x, y, z, w);
 
         internal static Quaternion Inverse(Quaternion q)
