@@ -72,9 +72,9 @@ namespace ShadowFiendMod
                 if (!transforms.TryGetValue(_data.Bones[i].Name, out found))
                 {
                     ShadowFiendPlugin.Log.LogWarning("ShadowFiend bone was not found: " + _data.Bones[i].Name);
-                    // Falling back keeps _bones index-aligned with _data.Bones, which Sample and
-                    // ApplyPose rely on.
-                    found = transform;
+                    // A null entry keeps _bones index-aligned with _data.Bones, which Sample and
+                    // ApplyPose rely on, and ApplyPose skips it.
+                    found = null;
                 }
                 _bones[i] = found;
             }

@@ -47,6 +47,14 @@ namespace ShadowFiend.Tests
             Assert.Equal("frenzy", Clip("press utility", "wait 0.1"));
             Assert.Equal("stun", Clip("wait 1", "stun 1", "wait 0.1"));
             Assert.Equal("death", Clip("wait 1.5", "hurt 1000", "wait 0.1"));
+
+            // A bone the rig lacks is left unposed; its pose does not move the whole rig.
+            var rig = s.Host.Player.modelLocator.modelTransform.Find(ShadowFiendModelLoader.RigName);
+            var lastBone = ShadowFiendModelLoader.Data.Bones.Last().Name;
+            rig.GetComponentsInChildren<Transform>(true).Single(t => t.name == lastBone).name = "Renamed";
+            var copy = Object.Instantiate(rig.gameObject).transform;
+            s.Run("wait 0.1");
+            Assert.Equal((rig.localPosition, rig.localScale), (copy.localPosition, copy.localScale));
         }
 
         [Fact]
