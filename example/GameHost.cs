@@ -173,7 +173,7 @@ namespace ShadowFiend.Example
                 var skills = body.GetComponents<GenericSkill>().Select(s => (s.skillDef ? s.skillDef.skillName : "none") + " " + s.stock + "/" + s.maxStock);
                 Console.WriteLine("  skills: " + string.Join(", ", skills));
                 var model = body.modelLocator.modelTransform;
-                var meshes = model.GetComponentsInChildren<SkinnedMeshRenderer>(true).Where(r => r.enabled).Select(r => r.name + "=" + r.sharedMesh.name);
+                var meshes = model.GetComponentsInChildren<SkinnedMeshRenderer>(true).Where(r => r.enabled).Select(r => r.name + "=" + r.sharedMesh.name + " (" + r.sharedMaterial?.mainTexture?.name + ")");
                 Console.WriteLine("  model: clip " + ClipName(body) + ", meshes " + string.Join(", ", meshes));
             }
             foreach (var enemy in Enemies.Where(e => e))

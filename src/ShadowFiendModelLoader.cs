@@ -890,6 +890,10 @@ namespace ShadowFiendMod
                 }
 
                 List<SkinDefParams.MeshReplacement> replacements = new List<SkinDefParams.MeshReplacement>();
+                // The skin's renderer infos are the model's own, with each replaced part's
+                // material rebuilt from the template and the arcana textures.
+                CharacterModel.RendererInfo[] rendererInfos =
+                    (CharacterModel.RendererInfo[])characterModel.baseRendererInfos.Clone();
                 for (int p = 0; p < arcana.Parts.Length; p++)
                 {
                     ShadowFiendModelData.Part part = arcana.Parts[p];
@@ -937,6 +941,13 @@ namespace ShadowFiendMod
                     replacement.renderer = target;
                     replacement.mesh = mesh;
                     replacements.Add(replacement);
+                    for (int r = 0; r < rendererInfos.Length; r++)
+                    {
+                        if (rendererInfos[r].renderer == target)
+                        {
+                            rendererInfos[r].defaultMaterial = BuildMaterial(template, part, "Arcana" + part.Name);
+                        }
+                    }
                 }
                 if (replacements.Count == 0)
                 {
@@ -949,12 +960,12 @@ namespace ShadowFiendMod
                 skinDef.nameToken = "SHADOWFIEND_SKIN_ARCANA";
                 skinDef.icon = MakeArcanaSkinIcon();
                 skinDef.rootObject = modelRoot;
-                // Every list is set to an empty array, never left null.
+                // Every list is set, the others to empty arrays, never left null.
                 skinDef.baseSkins = new SkinDef[0];
                 skinDef.unlockableDef = null;
                 skinDef.skinDefParams = ScriptableObject.CreateInstance<SkinDefParams>();
                 skinDef.skinDefParams.name = "ShadowFiendArcanaSkinParams";
-                skinDef.skinDefParams.rendererInfos = new CharacterModel.RendererInfo[0];
+                skinDef.skinDefParams.rendererInfos = rendererInfos;
                 skinDef.skinDefParams.gameObjectActivations = new SkinDefParams.GameObjectActivation[0];
                 skinDef.skinDefParams.meshReplacements = replacements.ToArray();
                 skinDef.skinDefParams.projectileGhostReplacements =

@@ -68,6 +68,8 @@ namespace ShadowFiend.Tests
             Assert.Equal("ShadowFiendbodyMesh", Mesh());
             s.Run("skin arcana", "spawn");
             Assert.Equal("ShadowFiendArcanabodyMesh", Mesh());
+            Assert.Equal("ShadowFiendArcanabodyColor", s.Host.Player.modelLocator.modelTransform.Find(ShadowFiendModelLoader.RigName + "/Body")
+                .GetComponent<SkinnedMeshRenderer>().sharedMaterial.mainTexture.name);
             Assert.Equal("1 mesh replacements", ShadowFiendModelLoader.LastSkinSummary);
         }
 
