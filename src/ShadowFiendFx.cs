@@ -52,7 +52,7 @@ namespace ShadowFiendMod
                 var additiveShader = LoadShader(AdditiveShaderKey, "ParticleSimpleAdditive");
                 // If the alpha shader is missing, the ring materials fall back to the additive
                 // shader and only their flags mark them as non-additive.
-                var alphaShader = LoadShader(AlphaShaderKey, "ParticleSimpleAlpha") ?? additiveShader;
+                var alphaShader = LoadShader(AlphaShaderKey, "ParticleSimpleAlpha", false) ?? additiveShader;
                 // LoadShader falls back to built-in shaders, so this is false only when every
                 // lookup fails. In that case all materials stay null and Ready rejects every
                 // effect.
@@ -90,7 +90,7 @@ namespace ShadowFiendMod
         private static string TexName(Material material) =>
             !material ? "null" : !material.mainTexture ? "noTex" : material.mainTexture.name;
 
-        private static Shader LoadShader(string key, string label)
+        private static Shader LoadShader(string key, string label, bool builtInFallback = true)
         {
             try
             {
@@ -106,8 +106,9 @@ namespace ShadowFiendMod
                 ShadowFiendPlugin.Log.LogWarning("ShadowFiend " + label + " shader load failed: " + e.Message);
             }
 
-            // Used both when the key is missing and when loading throws. Each name is tried in
-            // turn and the result is null only if none exist.
+            // Used both when the key is missing and when loading throws, unless the caller has its
+            // own fallback. Each name is tried in turn and the result is null only if none exist.
+            if (!builtInFallback) return null;
             return TryFind("Standard") ?? TryFind("Unlit/Color") ?? TryFind("Sprites/Default");
         }
 
