@@ -61,15 +61,14 @@ namespace ShadowFiend.Tests
         public void DemonEaterSkinGivesTheSpawnedBodyTheArcanaMeshes()
         {
             using var s = new Session();
-            string Mesh() => s.Host.Player.modelLocator.modelTransform.Find(ShadowFiendModelLoader.RigName + "/Body")
-                .GetComponent<SkinnedMeshRenderer>().sharedMesh.name;
+            SkinnedMeshRenderer Body() => s.Host.Player.modelLocator.modelTransform.Find(ShadowFiendModelLoader.RigName + "/Body")
+                .GetComponent<SkinnedMeshRenderer>();
 
             s.Run("spawn");
-            Assert.Equal("ShadowFiendbodyMesh", Mesh());
+            Assert.Equal("ShadowFiendbodyMesh", Body().sharedMesh.name);
             s.Run("skin arcana", "spawn");
-            Assert.Equal("ShadowFiendArcanabodyMesh", Mesh());
-            Assert.Equal("ShadowFiendArcanabodyColor", s.Host.Player.modelLocator.modelTransform.Find(ShadowFiendModelLoader.RigName + "/Body")
-                .GetComponent<SkinnedMeshRenderer>().sharedMaterial.mainTexture.name);
+            Assert.Equal("ShadowFiendArcanabodyMesh", Body().sharedMesh.name);
+            Assert.Equal("ShadowFiendArcanabodyColor", Body().sharedMaterial.mainTexture.name);
             Assert.Equal("1 mesh replacements", ShadowFiendModelLoader.LastSkinSummary);
         }
 
