@@ -960,7 +960,7 @@ namespace ShadowFiendMod
                 skinDef.nameToken = "SHADOWFIEND_SKIN_ARCANA";
                 skinDef.icon = MakeArcanaSkinIcon();
                 skinDef.rootObject = modelRoot;
-                // Every list is set, the others to empty arrays, never left null.
+                // No list is left null; those the skin does not use are empty arrays.
                 skinDef.baseSkins = new SkinDef[0];
                 skinDef.unlockableDef = null;
                 skinDef.skinDefParams = ScriptableObject.CreateInstance<SkinDefParams>();
