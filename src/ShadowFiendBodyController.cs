@@ -27,7 +27,7 @@ namespace ShadowFiendMod
                 var skills = GetComponents<GenericSkill>();
                 for (var i = 0; i < skills.Length; i++)
                 {
-                    if (skills[i] && skills[i].skillName == "ShadowFiendItem")
+                    if (skills[i] && skills[i].skillName == ShadowFiendItems.SlotName)
                     {
                         item = skills[i];
                         break;

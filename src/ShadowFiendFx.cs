@@ -361,9 +361,8 @@ namespace ShadowFiendMod
             if (_fireDark)
                 for (int i = 0; i < 16; i++)
                 {
-                    // 0.3926991 is 2π/16, so the sixteen puffs close the full circle at 0.55 of
-                    // the radius.
-                    float angle = i * 0.3926991f;
+                    // The sixteen puffs close the full circle at 0.55 of the radius.
+                    float angle = i * (Mathf.PI * 2f / 16f);
                     Vector3 radial = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
                     Spawn(ShadowFiendMeshVfx.Shape.Sprite, _quadMesh, _fireDark, body, body.transform.position + radial * radius * 0.55f + Vector3.up * 0.6f,
                         Quaternion.LookRotation(radial, Vector3.up), 0.6f, 2.4f, 2.8f, 0f, radius * 0.4f, radial, i * 0.012f);

@@ -82,7 +82,7 @@ namespace ShadowFiendMod
                 var state = ShadowFiendSouls.State(owner);
                 // A missing state shows as zero souls instead of failing.
                 int souls = state ? state.souls : 0;
-                ShadowFiendAudio.Play("impact.wav", attacker.corePosition, 0.8f, ShadowFiendAudio.Channel.Passive);
+                ShadowFiendAudio.Play(ShadowFiendFx.SoulSound, attacker.corePosition, 0.8f, ShadowFiendAudio.Channel.Passive);
                 ShadowFiendFx.SoulGain(attacker, souls);
             }
         }

@@ -700,7 +700,7 @@ namespace ShadowFiendMod
             float scale = sourceHeight > 0.001f ? TargetHeight / sourceHeight : 1f;
             int layer = modelTransform.gameObject.layer;
 
-            float liftToCenter = (max - min) * 0f * scale;
+            float liftToCenter = (max - min) * HoverFraction * scale;
             GameObject rigObject = new GameObject(RigName);
             rigObject.layer = layer;
             rigObject.transform.SetParent(modelTransform, false);

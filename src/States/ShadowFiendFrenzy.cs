@@ -26,7 +26,7 @@ namespace ShadowFiendMod.States
                 _applied = true;
                 var cfg = ShadowFiendPlugin.Cfg;
                 ShadowFiendModelAnimator.PlaySkill(base.characterBody, "frenzy", BaseDuration);
-                ShadowFiendAudio.Play("frenzy.wav", base.transform.position, 1f,
+                ShadowFiendAudio.Play(ShadowFiendFx.FrenzySound, base.transform.position, 1f,
                     ShadowFiendAudio.Channel.Skill);
                 ShadowFiendFx.Frenzy(base.characterBody);
                 // Timed buffs are added on the server only. Clients get the speed change through

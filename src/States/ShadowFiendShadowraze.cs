@@ -30,7 +30,7 @@ namespace ShadowFiendMod.States
                 Ray aim = GetAimRay();
                 Vector3 point = FindRazePoint(aim, cfg.RazeRange.Value);
                 ShadowFiendModelAnimator.PlaySkill(base.characterBody, "raze", BaseDuration);
-                ShadowFiendAudio.Play("shadowraze.wav", base.transform.position, 1f,
+                ShadowFiendAudio.Play(ShadowFiendFx.RazeSound, base.transform.position, 1f,
                     ShadowFiendAudio.Channel.Skill);
                 ShadowFiendFx.Shadowraze(base.characterBody, point, cfg.RazeRadius.Value);
                 if (NetworkServer.active)
