@@ -38,7 +38,7 @@ namespace ShadowFiendMod
         private static void OnStatCoefficients(CharacterBody body, RecalculateStatsAPI.StatHookEventArgs args)
         {
             // Unity's bool conversion also rejects a body whose object has been destroyed.
-            if (!(bool)body) return;
+            if (!body) return;
 
             if (body.GetComponent<ShadowFiendBodyController>())
             {
@@ -57,7 +57,7 @@ namespace ShadowFiendMod
             // Armour shred sits outside the Shadow Fiend branch because any body carrying the
             // component loses armour, enemies included.
             var shred = body.GetComponent<ShadowFiendArmorShred>();
-            if ((bool)shred && shred.armorReduction > 0f) args.armorAdd -= shred.armorReduction;
+            if (shred && shred.armorReduction > 0f) args.armorAdd -= shred.armorReduction;
         }
 
         // Damage callbacks can be ticky. Keep this observation-only instead of deciding stacks from ticks.
@@ -69,12 +69,12 @@ namespace ShadowFiendMod
         {
             if (!NetworkServer.active) return;
             var attacker = report.attackerBody;
-            if (!(bool)attacker || !attacker.GetComponent<ShadowFiendBodyController>()) return;
+            if (!attacker || !attacker.GetComponent<ShadowFiendBodyController>()) return;
             // Prefer the master recorded in the report and fall back to the body's own master.
             var owner = report.attackerMaster ? report.attackerMaster : attacker.master;
-            if (!(bool)owner) return;
+            if (!owner) return;
             // A kill on the attacker's own body earns no soul.
-            if ((bool)report.victimBody && report.victimBody == attacker) return;
+            if (report.victimBody && report.victimBody == attacker) return;
 
             // Sound and soul effects play only when RegisterKill returns true.
             if (ShadowFiendSouls.RegisterKill(attacker, owner))
@@ -90,7 +90,7 @@ namespace ShadowFiendMod
         // On body startup, restore the persistent owner soul display and stats.
         private static void OnBodyStart(CharacterBody body)
         {
-            if (!(bool)body || !body.GetComponent<ShadowFiendBodyController>()) return;
+            if (!body || !body.GetComponent<ShadowFiendBodyController>()) return;
             var state = ShadowFiendSouls.State(body);
             if (!state) return;
             ShadowFiendSouls.SyncSoulDisplay(body, state.souls);

@@ -21,9 +21,9 @@ namespace ShadowFiendMod
 
         internal static SkillDef Selected(CharacterBody body)
         {
-            if (!(bool)body) return null;
+            if (!body) return null;
             var controller = body.GetComponent<ShadowFiendBodyController>();
-            if (!(bool)controller || !(bool)controller.item) return null;
+            if (!controller || !controller.item) return null;
             return controller.item.skillDef;
         }
 
@@ -31,14 +31,14 @@ namespace ShadowFiendMod
         /// A null item never matches, even though Selected also returns null when no item slot is
         /// set.
         /// </summary>
-        internal static bool Has(CharacterBody body, SkillDef item) => (bool)item && Selected(body) == item;
+        internal static bool Has(CharacterBody body, SkillDef item) => item && Selected(body) == item;
 
         // Add a generic item slot to the player body only.
         internal static void Build(GameObject bodyPrefab)
         {
-            if (!(bool)bodyPrefab) return;
+            if (!bodyPrefab) return;
             var controller = bodyPrefab.GetComponent<ShadowFiendBodyController>();
-            if (!(bool)controller)
+            if (!controller)
             {
                 ShadowFiendPlugin.Log.LogError("ShadowFiend body has no ShadowFiendBodyController; items were not installed.");
                 return;
@@ -46,7 +46,7 @@ namespace ShadowFiendMod
 
             // The slot is stored on the controller so Selected can read the chosen def from it.
             var slot = bodyPrefab.AddComponent<GenericSkill>();
-            if (!(bool)slot)
+            if (!slot)
             {
                 ShadowFiendPlugin.Log.LogError("Could not add the item skill slot to the prefab.");
                 return;
