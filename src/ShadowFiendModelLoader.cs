@@ -537,121 +537,120 @@ namespace ShadowFiendMod
         {
             Material material = new Material(template);
             material.name = "ShadowFiend" + partName + "Material";
-            Material runtime = material;
             // A part without a color texture keeps the template's main texture. A texture that
             // fails to decode clears the slot.
             if (part != null && part.ColorPng != null && part.ColorPng.Length > 0)
             {
                 Texture2D color = LoadTexture(part.ColorPng, "ShadowFiend" + partName + "Color", false);
-                if (runtime.HasProperty("_MainTex"))
+                if (material.HasProperty("_MainTex"))
                 {
-                    runtime.SetTexture("_MainTex", color);
+                    material.SetTexture("_MainTex", color);
                 }
-                if (runtime.HasProperty("_MainTex_ST"))
+                if (material.HasProperty("_MainTex_ST"))
                 {
                     // Tiling is reset to scale 1 and offset 0 so the template's tiling does not
                     // stretch the new UVs.
-                    runtime.SetVector("_MainTex_ST", new Vector4(1f, 1f, 0f, 0f));
+                    material.SetVector("_MainTex_ST", new Vector4(1f, 1f, 0f, 0f));
                 }
             }
             if (part != null && part.NormalPng != null && part.NormalPng.Length > 0)
             {
                 // Normal maps are loaded as linear data so no sRGB conversion is applied to them.
                 Texture2D normal = LoadTexture(part.NormalPng, "ShadowFiend" + partName + "Normal", true);
-                if (runtime.HasProperty("_NormalTex"))
+                if (material.HasProperty("_NormalTex"))
                 {
-                    runtime.SetTexture("_NormalTex", normal);
+                    material.SetTexture("_NormalTex", normal);
                 }
-                if (runtime.HasProperty("_NormalTex_ST"))
+                if (material.HasProperty("_NormalTex_ST"))
                 {
-                    runtime.SetVector("_NormalTex_ST", new Vector4(1f, 1f, 0f, 0f));
+                    material.SetVector("_NormalTex_ST", new Vector4(1f, 1f, 0f, 0f));
                 }
             }
-            if (runtime.HasProperty("_Color"))
+            if (material.HasProperty("_Color"))
             {
-                runtime.SetColor("_Color", Color.white);
+                material.SetColor("_Color", Color.white);
             }
-            if (runtime.HasProperty("_BumpScale"))
+            if (material.HasProperty("_BumpScale"))
             {
-                runtime.SetFloat("_BumpScale", 1f);
+                material.SetFloat("_BumpScale", 1f);
             }
-            if (runtime.HasProperty("_NormalStrength"))
+            if (material.HasProperty("_NormalStrength"))
             {
-                runtime.SetFloat("_NormalStrength", 1f);
+                material.SetFloat("_NormalStrength", 1f);
             }
-            if (runtime.HasProperty("_EnableCutout"))
+            if (material.HasProperty("_EnableCutout"))
             {
-                runtime.SetFloat("_EnableCutout", 0f);
+                material.SetFloat("_EnableCutout", 0f);
             }
-            if (runtime.HasProperty("_Cutoff"))
+            if (material.HasProperty("_Cutoff"))
             {
-                runtime.SetFloat("_Cutoff", 0.5f);
+                material.SetFloat("_Cutoff", 0.5f);
             }
-            if (runtime.HasProperty("_ColorsOn"))
+            if (material.HasProperty("_ColorsOn"))
             {
-                runtime.SetFloat("_ColorsOn", 0f);
+                material.SetFloat("_ColorsOn", 0f);
             }
-            if (runtime.HasProperty("_FlowmapOn"))
+            if (material.HasProperty("_FlowmapOn"))
             {
-                runtime.SetFloat("_FlowmapOn", 0f);
+                material.SetFloat("_FlowmapOn", 0f);
             }
-            if (runtime.HasProperty("_PrintOn"))
+            if (material.HasProperty("_PrintOn"))
             {
-                runtime.SetFloat("_PrintOn", 0f);
+                material.SetFloat("_PrintOn", 0f);
             }
-            if (runtime.HasProperty("_DitherOn"))
+            if (material.HasProperty("_DitherOn"))
             {
-                runtime.SetFloat("_DitherOn", 0f);
+                material.SetFloat("_DitherOn", 0f);
             }
-            if (runtime.HasProperty("_EliteOn"))
+            if (material.HasProperty("_EliteOn"))
             {
-                runtime.SetFloat("_EliteOn", 0f);
+                material.SetFloat("_EliteOn", 0f);
             }
-            if (runtime.HasProperty("_EmPower"))
+            if (material.HasProperty("_EmPower"))
             {
-                runtime.SetFloat("_EmPower", 0f);
+                material.SetFloat("_EmPower", 0f);
             }
-            if (runtime.HasProperty("_EmTex"))
+            if (material.HasProperty("_EmTex"))
             {
-                runtime.SetTexture("_EmTex", null);
+                material.SetTexture("_EmTex", null);
             }
-            if (runtime.HasProperty("_Glossiness"))
+            if (material.HasProperty("_Glossiness"))
             {
-                runtime.SetFloat("_Glossiness", 0.35f);
+                material.SetFloat("_Glossiness", 0.35f);
             }
-            if (runtime.HasProperty("_Metallic"))
+            if (material.HasProperty("_Metallic"))
             {
-                runtime.SetFloat("_Metallic", 0f);
+                material.SetFloat("_Metallic", 0f);
             }
-            runtime.enableInstancing = false;
-            runtime.DisableKeyword("_ALPHABLEND_ON");
-            runtime.DisableKeyword("_ALPHAPREMULTIPLY_ON");
-            runtime.DisableKeyword("_ALPHATEST_ON");
-            if (runtime.HasProperty("_Mode"))
+            material.enableInstancing = false;
+            material.DisableKeyword("_ALPHABLEND_ON");
+            material.DisableKeyword("_ALPHAPREMULTIPLY_ON");
+            material.DisableKeyword("_ALPHATEST_ON");
+            if (material.HasProperty("_Mode"))
             {
-                runtime.SetFloat("_Mode", 0f);
+                material.SetFloat("_Mode", 0f);
             }
-            if (runtime.HasProperty("_SrcBlend"))
+            if (material.HasProperty("_SrcBlend"))
             {
-                runtime.SetFloat("_SrcBlend", (float)UnityEngine.Rendering.BlendMode.One);
+                material.SetFloat("_SrcBlend", (float)UnityEngine.Rendering.BlendMode.One);
             }
-            if (runtime.HasProperty("_DstBlend"))
+            if (material.HasProperty("_DstBlend"))
             {
-                runtime.SetFloat("_DstBlend", (float)UnityEngine.Rendering.BlendMode.Zero);
+                material.SetFloat("_DstBlend", (float)UnityEngine.Rendering.BlendMode.Zero);
             }
-            if (runtime.HasProperty("_ZWrite"))
+            if (material.HasProperty("_ZWrite"))
             {
-                runtime.SetFloat("_ZWrite", 1f);
+                material.SetFloat("_ZWrite", 1f);
             }
-            if (runtime.HasProperty("_Surface"))
+            if (material.HasProperty("_Surface"))
             {
-                runtime.SetFloat("_Surface", 0f);
+                material.SetFloat("_Surface", 0f);
             }
             // A render queue of -1 means the material uses its shader's queue instead of one
             // copied from the template.
-            runtime.renderQueue = -1;
-            runtime.SetOverrideTag("RenderType", "Opaque");
-            runtime.globalIlluminationFlags = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
+            material.renderQueue = -1;
+            material.SetOverrideTag("RenderType", "Opaque");
+            material.globalIlluminationFlags = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
             return material;
         }
 
