@@ -412,7 +412,7 @@ namespace ShadowFiendMod
                 return null;
 
             var channels = 0;
-            var sampleRateLocal = 0;
+            var sampleRate = 0;
             var bits = 0;
             var dataOffset = -1;
             var dataSize = 0;
@@ -431,7 +431,7 @@ namespace ShadowFiendMod
                     // Only tag 1, integer PCM, is accepted.
                     var format = BitConverter.ToUInt16(wav, body);
                     channels = BitConverter.ToUInt16(wav, body + 2);
-                    sampleRateLocal = (int)BitConverter.ToUInt32(wav, body + 4);
+                    sampleRate = (int)BitConverter.ToUInt32(wav, body + 4);
                     bits = BitConverter.ToUInt16(wav, body + 14);
                     if (format != 1)
                         return null;
@@ -451,7 +451,7 @@ namespace ShadowFiendMod
             }
 
             // Only 16-bit samples are kept, because Scale assumes two-byte samples.
-            if (dataOffset < 0 || dataSize <= 0 || channels <= 0 || sampleRateLocal <= 0 || bits != 16)
+            if (dataOffset < 0 || dataSize <= 0 || channels <= 0 || sampleRate <= 0 || bits != 16)
                 return null;
 
             var pcm = new byte[dataSize];
@@ -462,9 +462,9 @@ namespace ShadowFiendMod
             {
                 Pcm = pcm,
                 Channels = channels,
-                SampleRate = sampleRateLocal,
+                SampleRate = sampleRate,
                 BitsPerSample = bits,
-                Seconds = dataSize / (float)(sampleRateLocal * channels * (bits / 8))
+                Seconds = dataSize / (float)(sampleRate * channels * (bits / 8))
             };
         }
 

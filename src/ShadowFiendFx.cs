@@ -218,15 +218,15 @@ namespace ShadowFiendMod
             // This value is passed as the life of the bolt and trail, so longer shots last longer.
             // Examples: range 40 gives 40/55 ≈ 0.73 s, range 100 is capped to 70 and gives 1.27 s,
             // and range 10 is raised to the 0.25 s floor.
-            float speed = Mathf.Clamp(length / 55f, 0.25f, 1.6f);
-            if (_quadMesh && _orb) Spawn(ShadowFiendMeshVfx.Shape.Bolt, _quadMesh, _orb, body, center, rot, speed, 1.5f, 1.5f, 0f, length, dir);
-            if (_trailMesh && _trail) Spawn(ShadowFiendMeshVfx.Shape.Trail, _trailMesh, _trail, body, center, rot, speed, 1f, 1f, 0f, length, dir);
+            float life = Mathf.Clamp(length / 55f, 0.25f, 1.6f);
+            if (_quadMesh && _orb) Spawn(ShadowFiendMeshVfx.Shape.Bolt, _quadMesh, _orb, body, center, rot, life, 1.5f, 1.5f, 0f, length, dir);
+            if (_trailMesh && _trail) Spawn(ShadowFiendMeshVfx.Shape.Trail, _trailMesh, _trail, body, center, rot, life, 1f, 1f, 0f, length, dir);
             if (_quadMesh && _fire)
             {
                 // Three flames sit at 25%, 45% and 65% of the length. Their delays are 0.2, 0.38
                 // and 0.56 times the bolt life, so they trail the orb.
                 for (int i = 0; i < 3; i++)
-                    Spawn(ShadowFiendMeshVfx.Shape.Sprite, _quadMesh, _fire, body, center + dir * (length * (0.25f + i * 0.2f)), rot, 0.22f, 0.9f, 0.9f, 0f, 0f, Vector3.up, speed * (0.2f + i * 0.18f));
+                    Spawn(ShadowFiendMeshVfx.Shape.Sprite, _quadMesh, _fire, body, center + dir * (length * (0.25f + i * 0.2f)), rot, 0.22f, 0.9f, 0.9f, 0f, 0f, Vector3.up, life * (0.2f + i * 0.18f));
             }
         }
 

@@ -38,15 +38,15 @@ namespace ShadowFiendMod.States
             {
                 _fired = true;
                 var cfg = ShadowFiendPlugin.Cfg;
-                Ray r = GetAimRay();
+                Ray aim = GetAimRay();
                 // Sound and effects play on every instance running the state. Damage is dealt only
                 // on the server.
                 ShadowFiendAudio.Play(ShadowFiendFx.NextPrimarySound(), base.transform.position, 1f,
                     ShadowFiendAudio.Channel.Primary);
-                ShadowFiendFx.SoulBolt(base.characterBody, r.origin, r.direction, cfg.PrimaryRange.Value);
+                ShadowFiendFx.SoulBolt(base.characterBody, aim.origin, aim.direction, cfg.PrimaryRange.Value);
                 if (NetworkServer.active)
                 {
-                    ShadowFiendCombat.Bolt(base.characterBody, r.origin, r.direction,
+                    ShadowFiendCombat.Bolt(base.characterBody, aim.origin, aim.direction,
                         cfg.PrimaryRange.Value, cfg.PrimaryCoefficient.Value, 0f);
                 }
             }
