@@ -42,7 +42,7 @@ namespace ShadowFiendMod
 
             if (body.GetComponent<ShadowFiendBodyController>())
             {
-                float bonus = ShadowFiendSouls.DamageMultiplier(body);
+                float bonus = ShadowFiendSouls.DamageBonus(body);
                 // A non-positive soul bonus leaves the damage multiplier untouched.
                 if (bonus > 0f) args.damageMultAdd += bonus;
                 // SpeedBuff is checked first, so HasBuff is never called when the buff def is

@@ -219,7 +219,7 @@ namespace ShadowFiendMod
         /// Returns the bonus fraction, not a factor. For example, 10 souls with DamagePerSoul 0.02
         /// gives 0.2, and no souls gives 0.
         /// </summary>
-        internal static float DamageMultiplier(RoR2.CharacterBody body)
+        internal static float DamageBonus(RoR2.CharacterBody body)
         {
             var cfg = ShadowFiendPlugin.Cfg;
             int souls = Count(body);
