@@ -8,18 +8,6 @@ using EntityStates;
 namespace ShadowFiendMod
 {
     /// <summary>
-    /// Plain counters on the master, with no range checks; the master keeps them when the body is
-    /// replaced.
-    /// </summary>
-    public sealed class ShadowFiendMasterController : MonoBehaviour
-    {
-        public int killCount;
-        public int souls;
-        public int killProgress;
-        public float soulDamageBonus;
-    }
-
-    /// <summary>
     /// Only one animator per object, because each one rewrites the transform every frame.
     /// </summary>
     [DisallowMultipleComponent]
